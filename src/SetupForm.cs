@@ -454,7 +454,7 @@ namespace ZupuSetup
             // An empty special-folder path means that location is unavailable, so that shortcut is
             // skipped.
             if (string.IsNullOrEmpty(folder)) return;
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
             dynamic link = shell.CreateShortcut(Path.Combine(folder, linkName));
             link.TargetPath = Path.Combine(dir, exeName);
             link.WorkingDirectory = dir;
