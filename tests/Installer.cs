@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -13,12 +16,14 @@ namespace ZupuSetup.Tests
 {
     static class Installer
     {
-        // The packed installer that the build wrote to out/ and the tests load, and the build's
-        // own unpacked one.
-        public static readonly string Packed = typeof(SetupForm).Assembly.Location;
+        // The packed installer that the tests load, beside the shell stand-in in their folder (the
+        // runner may load a shadow copy), and the build's own unpacked one.
+        static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string Packed = Path.Combine(Bin, "ZupuSetup.exe");
         public static readonly string Unpacked = Path.Combine(
-            AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("src", "bin")),
-            "ZupuSetup.exe");
+            Bin.Replace(Path.Combine("tests", "bin"), Path.Combine("src", "bin")), "ZupuSetup.exe");
+
+        public const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + SetupForm.AppName;
 
         public static string TempDir()
         {
@@ -61,6 +66,44 @@ namespace ZupuSetup.Tests
         {
             Stopwatch sw = Stopwatch.StartNew();
             while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+
+        // Writes an Uninstall entry into the registry that Mono keeps under a HOME, and returns
+        // the entry's file.
+        public static string SeedUninstallEntry(string home, string location)
+        {
+            string key = Path.Combine(home, ".mono", "registry", "CurrentUser", UninstallKey.ToLowerInvariant().Replace('\\', '/'));
+            Directory.CreateDirectory(key);
+            string values = Path.Combine(key, "values.xml");
+            File.WriteAllText(values, "<values><value name=\"InstallLocation\" type=\"string\">" + location + "</value></values>");
+            return values;
+        }
+
+        // A message box waits for a click, so this closes each one that opens and keeps its text.
+        // The text is read from Mono's own message box form.
+        public static System.Windows.Forms.Timer CloseMessageBoxes(List<string> messages)
+        {
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += delegate
+            {
+                foreach (Form f in new List<Form>(Application.OpenForms.Cast<Form>()))
+                {
+                    if (f.GetType().Name != "MessageBoxForm") continue;
+                    messages.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
+                    f.Close();
+                }
+            };
+            timer.Start();
+            return timer;
+        }
+
+        // The stand-in zupu_office.exe records its start in started.txt.
+        public static string WaitForStart(string dir)
+        {
+            string record = Path.Combine(dir, "started.txt");
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!File.Exists(record) && sw.ElapsedMilliseconds < 20000) Thread.Sleep(100);
+            return File.ReadAllText(record);
         }
 
         // Waits like a user until the licence countdown has run out.

@@ -1,4 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 using static ZupuSetup.Tests.Installer;
 
@@ -30,6 +34,57 @@ namespace ZupuSetup.Tests
                 next.PerformClick();
                 Assert.False(agree.Visible);
                 Assert.True(Find<Button>(form, "安装").Visible);
+            }
+        }
+
+        [Fact]
+        public void InstallsIntoTheTypedFolder()
+        {
+            string dir = Path.Combine(TempDir(), "app");
+            string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            bool madeDesktop = !Directory.Exists(desktop);
+            Directory.CreateDirectory(desktop);
+            string link = Path.Combine(desktop, SetupForm.AppName + ".lnk");
+            List<string> messages = new List<string>();
+            try
+            {
+                using (Timer guard = CloseMessageBoxes(messages))
+                {
+                    SetupForm form = new SetupForm();
+                    form.Show();
+                    WaitOutCountdown(form);
+                    Find<CheckBox>(form, "我已完整阅读").Checked = true;
+                    Find<Button>(form, "下一步").PerformClick();
+                    TextBox dirBox = Find<TextBox>(form, @"D:\");
+                    Button go = Find<Button>(form, "安装");
+
+                    dirBox.Text = " ";
+                    go.PerformClick();
+                    Pump(500);
+                    Assert.Equal(new[] { "请填写安装目录。" }, messages);
+
+                    dirBox.Text = dir;
+                    go.PerformClick();
+                    Pump(500);
+                    Assert.Single(messages);
+                    Assert.True(form.IsDisposed);
+                }
+
+                string exe = Path.Combine(dir, "zupu_office.exe"), uninstaller = Path.Combine(dir, "uninstall.exe");
+                Assert.Contains(dir, WaitForStart(dir));
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(UninstallKey))
+                {
+                    Assert.Equal(dir, rk.GetValue("InstallLocation"));
+                    Assert.Equal("\"" + uninstaller + "\"", rk.GetValue("UninstallString"));
+                    Assert.Equal((new FileInfo(exe).Length + new FileInfo(uninstaller).Length) / 1024, (int)rk.GetValue("EstimatedSize"));
+                }
+                Assert.Equal(exe, File.ReadAllLines(link)[0]);
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
+                File.Delete(link);
+                if (madeDesktop) Directory.Delete(desktop);
             }
         }
     }
