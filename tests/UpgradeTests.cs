@@ -15,8 +15,9 @@ namespace ZupuSetup.Tests
             string link = Path.Combine(home, "Desktop", SetupForm.AppName + ".lnk");
             Directory.CreateDirectory(Path.Combine(dir, "data", "flutter_assets"));
             Directory.CreateDirectory(Path.Combine(home, "Desktop"));
-            foreach (string f in new[] { "zupu_office.exe", "uninstall.exe", "old.dll", "notes.txt", "data/flutter_assets/old.ttf", link })
+            foreach (string f in new[] { "zupu_office.exe", "uninstall.exe", "old.dll", "notes.txt", "data/flutter_assets/old.ttf" })
                 File.WriteAllText(Path.Combine(dir, f), "old");
+            File.WriteAllText(link, "old");
             string entry = SeedUninstallEntry(home, dir);
 
             int exit;
