@@ -528,6 +528,7 @@ namespace ZupuSetup
             long start;
             byte[] zipBytes = ReadPayloadCipher(out start);
             if (zipBytes.Length == 0) throw new Exception("安装包已损坏（数据区为空）");
+            bool installed = File.Exists(Path.Combine(dir, "zupu_office.exe"));
 
             using (ZipArchive zip = new ZipArchive(new MemoryStream(zipBytes), ZipArchiveMode.Read))
             {
@@ -580,9 +581,10 @@ namespace ZupuSetup
                 }
                 if (progress != null) progress(done, total, done_files, total_files);
                 // Pruning runs only after every entry has been written, so files from the new
-                // package are never removed. It uses the open archive for its list of names to
+                // package are never removed, and only over an earlier install, so other programs'
+                // files in a chosen folder stay. It uses the open archive for its list of names to
                 // keep.
-                PruneStaleFiles(dir, zip);
+                if (installed) PruneStaleFiles(dir, zip);
             }
         }
 

@@ -40,7 +40,7 @@ namespace ZupuSetup.Tests
         [Fact]
         public void InstallsIntoTheTypedFolder()
         {
-            string dir = Path.Combine(TempDir(), "app");
+            string dir = Path.Combine(TempDir(), "app"), other = Path.Combine(dir, "other.dll");
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             bool madeDesktop = !Directory.Exists(desktop);
             Directory.CreateDirectory(desktop);
@@ -48,6 +48,9 @@ namespace ZupuSetup.Tests
             List<string> messages = new List<string>();
             try
             {
+                // The chosen folder already holds another program's file, which the install keeps.
+                Directory.CreateDirectory(dir);
+                File.WriteAllText(other, "other");
                 using (Timer guard = CloseMessageBoxes(messages))
                 {
                     SetupForm form = new SetupForm();
@@ -76,8 +79,9 @@ namespace ZupuSetup.Tests
                 {
                     Assert.Equal(dir, rk.GetValue("InstallLocation"));
                     Assert.Equal("\"" + uninstaller + "\"", rk.GetValue("UninstallString"));
-                    Assert.Equal((new FileInfo(exe).Length + new FileInfo(uninstaller).Length) / 1024, (int)rk.GetValue("EstimatedSize"));
+                    Assert.Equal((new FileInfo(exe).Length + new FileInfo(uninstaller).Length + "other".Length) / 1024, (int)rk.GetValue("EstimatedSize"));
                 }
+                Assert.Equal("other", File.ReadAllText(other));
                 Assert.Equal(exe, File.ReadAllLines(link)[0]);
             }
             finally
