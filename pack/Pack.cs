@@ -1,5 +1,5 @@
 // 打包：把发行目录压成 zip，AES-256-CBC 加密后附在安装程序末尾，
-// 格式与 SetupForm.ReadPayloadCipher 读取的一致：[IV 16 B][密文][载荷起始偏移 8 B]。
+// 格式与 SetupForm.ReadPayload 读取的一致：[IV 16 B][密文][载荷起始偏移 8 B]。
 // Usage: Pack.exe SETUP_EXE PAYLOAD_DIR OUT_EXE
 using System;
 using System.IO;

@@ -473,7 +473,7 @@ namespace ZupuSetup
         }
 
         // 载荷附在 exe 末尾：[IV 16 B][AES-256 密文][载荷起始偏移 8 B]。
-        private byte[] ReadPayloadCipher(out long start)
+        private byte[] ReadPayload(out long start)
         {
             string exe = Assembly.GetExecutingAssembly().Location;
             byte[] trailer = new byte[8];
@@ -526,7 +526,7 @@ namespace ZupuSetup
         private void ExtractPayload(string dir, Action<long, long, int, int> progress)
         {
             long start;
-            byte[] zipBytes = ReadPayloadCipher(out start);
+            byte[] zipBytes = ReadPayload(out start);
             if (zipBytes.Length == 0) throw new Exception("安装包已损坏（数据区为空）");
             bool installed = File.Exists(Path.Combine(dir, "zupu_office.exe"));
 
